@@ -460,4 +460,37 @@ namespace AllaRio.CopperGolem
             if (old) old.Close();
         }
     }
+
+    [HarmonyPatch(typeof(InventoryGui), "OnSelectedItem")]
+    internal static class WithdrawerSelect
+    {
+        [HarmonyPrefix]
+        private static bool Prefix(InventoryGui __instance, InventoryGrid grid, ItemDrop.ItemData item, InventoryGrid.Modifier mod)
+        {
+            var ui = __instance.GetComponent<WithdrawerUi>();
+            if (!ui || item == null || !Player.m_localPlayer) return true;
+            if (grid.GetInventory() == ui.Withdrawer.Virtual)
+            {
+                ui.Withdrawer.Withdraw(item, Math.Min(item.m_stack, item.m_shared.m_maxStackSize));
+                return false;
+            }
+            var player = Player.m_localPlayer.GetInventory();
+            if (grid.GetInventory() != player || mod != InventoryGrid.Modifier.Move) return true;
+            if (!ui.Withdrawer.ReturnToOrigins(item, item.m_stack)) ui.Withdrawer.Deposit(player, item, item.m_stack);
+            return false;
+        }
+    }
+
+    [HarmonyPatch(typeof(InventoryGui), "OnTakeAll")]
+    internal static class WithdrawerTakeAll
+    {
+        [HarmonyPrefix]
+        private static bool Prefix(InventoryGui __instance)
+        {
+            var ui = __instance.GetComponent<WithdrawerUi>();
+            if (!ui) return true;
+            ui.Withdrawer.WithdrawAll();
+            return false;
+        }
+    }
 }
