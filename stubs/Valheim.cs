@@ -45,7 +45,7 @@ public class Inventory {
     public void StackAll(Inventory fromInventory){foreach(var item in fromInventory.m_inventory.ToList())if(m_inventory.Any(i=>Same(i,item)))MoveItemToThis(fromInventory,item);}
 }
 public class ZNetView : MonoBehaviour { public List<ItemDrop.ItemData> m_savedItems; public bool IsOwner()=>true; } // one peer owns everything in a single-player world
-public class Piece : MonoBehaviour { public string m_name,m_description; public Sprite m_icon; public Requirement[] m_resources=new Requirement[0]; public long m_creator; public class Requirement{public ItemDrop m_resItem;public int m_amount=1;} }
+public class Piece : MonoBehaviour { public string m_name,m_description; public Sprite m_icon; public Requirement[] m_resources=new Requirement[0]; public long m_creator; public class Requirement{public ItemDrop m_resItem;} }
 public class PieceTable : MonoBehaviour { public List<GameObject> m_pieces=new(); }
 public class CraftingStation : MonoBehaviour { public string m_name; }
 public class TeleportWorld : MonoBehaviour {} public class Ship : MonoBehaviour {} public class Vagon : MonoBehaviour {}
