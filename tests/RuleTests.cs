@@ -16,8 +16,10 @@ public class RuleTests
     [Fact]
     public void ClassifyGoesByTypeThenNameThenRecipes()
     {
-        var expected = new Dictionary<string, WithdrawCategory> { ["ArrowFire"] = Arrows, ["Bow"] = Bows, ["HelmetIron"] = Armor, ["CapeLox"] = Capes, ["MaceSilver"] = Weapons, ["Cultivator"] = Tools, ["TrophyDeer"] = Trophies, ["FineWood"] = Wood, ["Bronze"] = Metals, ["Flint"] = Minerals, ["LeatherScraps"] = Hides, ["Resin"] = Engineering, ["Honey"] = MeadIngredients, ["Carrot"] = FoodIngredients, ["CarrotSoup"] = Food, ["GreydwarfEye"] = Monster, ["Coins"] = Misc };
+        var expected = new Dictionary<string, WithdrawCategory> { ["ArrowFire"] = Arrows, ["Bow"] = Bows, ["HelmetIron"] = Armor, ["CapeLox"] = Capes, ["MaceSilver"] = Weapons, ["Cultivator"] = Tools, ["TrophyDeer"] = Trophies, ["FineWood"] = Wood, ["Bronze"] = Metals, ["Flint"] = Minerals, ["GemstoneRed"] = Gems, ["LeatherScraps"] = Hides, ["Resin"] = Engineering, ["Honey"] = MeadIngredients, ["Carrot"] = FoodIngredients, ["CarrotSoup"] = Food, ["GreydwarfEye"] = Monster, ["Coins"] = Misc };
         Assert.Equal(expected, expected.ToDictionary(p => p.Key, p => ItemCategories.Classify(Data(p.Key))));
+        WithdrawCategory Named(string name) => ItemCategories.Classify(new ItemDrop.ItemData { m_shared = { m_name = name } });
+        Assert.Equal((Misc, Misc, Metals), (Named("$item_surtlingcore"), Named("$item_chitin"), Named("$item_copperore")));
     }
 
     [Fact]
