@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -265,7 +264,7 @@ namespace AllaRio.CopperGolem
             controls = panel.gameObject.AddComponent<AllaRio.CoreInventory.NativeFilterStrip>();
             controls.Build(gui, panel.sizeDelta.x, Labels, index => ItemCategories.Icon((WithdrawCategory)index),
                 (value, selected) => { Withdrawer.SetFilter(value, (WithdrawCategory)(selected < 0 ? 0 : selected)); LayoutRows(true); },
-                (TMP_InputField)null, 11, 12);
+                null, 11, 12);
             Canvas.ForceUpdateCanvases();
             if (gridRect)
             {
