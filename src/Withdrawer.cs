@@ -6,7 +6,7 @@ using UnityEngine;
 using AllaRio.CoreInventory;
 using AllaRio.CoreStorage;
 namespace AllaRio.CopperGolem {
-public sealed class Withdrawer : MonoBehaviour, AllaRio.CoreStorage.IStorageRegistryExclusion {
+public sealed class Withdrawer : MonoBehaviour, IStorageRegistryExclusion {
     static readonly HashSet<Inventory> Displays = new HashSet<Inventory>(); static readonly AccessTools.FieldRef<Inventory,int> Width=AccessTools.FieldRefAccess<Inventory,int>("m_width"), Height=AccessTools.FieldRefAccess<Inventory,int>("m_height");
     static readonly AccessTools.FieldRef<Container,Inventory> ContainerInventory=AccessTools.FieldRefAccess<Container,Inventory>("m_inventory"); static readonly Action<Inventory,bool,bool> NotifyChanged=AccessTools.MethodDelegate<Action<Inventory,bool,bool>>(AccessTools.Method(typeof(Inventory),"Changed"));
     internal static bool IsVirtual(Inventory inventory){return inventory!=null && Displays.Contains(inventory);} internal Container Container; internal Inventory Virtual; internal bool Refreshing; long revision=-1; float snapshotRange=-1f; string filter=""; WithdrawCategory category; readonly Dictionary<ItemKey,List<Origin>> origins=new Dictionary<ItemKey,List<Origin>>();
