@@ -53,9 +53,9 @@ public class RuleTests
         host.Player.GetInventory().AddItem(Data("Coins", 999 * 30));
         var wood = new List<ResourceCost> { new ResourceCost { Name = "$item_wood", Quality = 1, Amount = 120 } };
         Assert.False(ResourceLedger.Prepare(host.Player, wood, 20, false));
-        Assert.Equal(80, JobTests.Count(Nearest, "wood"));
+        Assert.Equal(80, WithdrawalChestTests.Count(Nearest, "wood"));
         Assert.True(ResourceLedger.Prepare(host.Player, wood, 20, true));
-        Assert.Equal((30, 50), (JobTests.Count(Nearest, "wood"), JobTests.Count(host.Player.GetInventory(), "wood")));
+        Assert.Equal((30, 50), (WithdrawalChestTests.Count(Nearest, "wood"), WithdrawalChestTests.Count(host.Player.GetInventory(), "wood")));
         Assert.True(ResourceLedger.Prepare(host.Player, new List<ResourceCost> { new ResourceCost { Name = "$item_stone", Quality = 1, Amount = 5 } }, 20, false));
     }
 
@@ -67,7 +67,7 @@ public class RuleTests
         Assert.False(SafeTransfers.Execute(steps, () => false));
         Assert.False(SafeTransfers.Execute(steps, () => true));
         Assert.Empty(target.GetAllItems());
-        Assert.Equal((80, 20), (JobTests.Count(Nearest, "wood"), JobTests.Count(Nearest, "stone")));
+        Assert.Equal((80, 20), (WithdrawalChestTests.Count(Nearest, "wood"), WithdrawalChestTests.Count(Nearest, "stone")));
     }
 
     [Fact]

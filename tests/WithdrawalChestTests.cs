@@ -13,7 +13,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Each test builds the example's world anew; the plug-ins and their patches are loaded once, as the game does.
-public class JobTests
+public class WithdrawalChestTests
 {
     private readonly Host host = new Host();
     private Inventory View => host.Gui.m_containerGrid.GetInventory();
